@@ -1,0 +1,14 @@
+namespace lanberex.MailServers.Constants
+{
+    enum ScanResultConstants : int
+    {
+        SCANRESULT_NOVIR = 262674,
+        SCANRESULT_VIRCLEANED = 262675,
+        SCANRESULT_VIRPRESENT = 262676,
+        SCANRESULT_DELETEMAIL = 262677,
+        SCANRESULT_NOTSCANNED = 262678,
+        SCANRESULT_DELETEOBJECT = 262679,
+        SCANRESULT_QUAROBJECT = 262680,
+        SCANRESULT_REPLACEOBJECT = 262681
+    }
+}

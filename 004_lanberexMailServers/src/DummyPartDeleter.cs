@@ -1,0 +1,8 @@
+namespace lanberex.MailServers
+{
+    class DummyPartDeleter : IPartDeleter
+    {
+        public void Delete() {
+        }
+    }
+}

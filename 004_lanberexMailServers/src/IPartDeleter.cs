@@ -1,0 +1,7 @@
+namespace lanberex.MailServers
+{
+    interface IPartDeleter
+    {
+        void Delete();
+    }
+}

@@ -1,0 +1,7 @@
+namespace lanberex.MailServers
+{
+    interface IPartFlusher
+    {
+        void Flush();
+    }
+}

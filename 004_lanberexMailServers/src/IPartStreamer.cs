@@ -1,0 +1,10 @@
+using System.IO;
+
+namespace lanberex.MailServers
+{
+    interface IPartStreamer
+    {
+        Stream GetReadStream();
+        Stream GetWriteStream();
+    }
+}
