@@ -4,6 +4,11 @@ using Microsoft.Exchange.Data.Transport.Email;
 
 namespace lanberex.MailServers
 {
+    interface IPartFlusher
+    {
+        void Flush();
+    }
+
     internal class DummyPartFlusher : IPartFlusher
     {
         public void Flush()

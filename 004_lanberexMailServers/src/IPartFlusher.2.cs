@@ -1,7 +1,0 @@
-namespace lanberex.MailServers
-{
-    interface IPartFlusher
-    {
-        void Flush();
-    }
-}
