@@ -25,9 +25,8 @@ fi
 
 if [ "${1:-}" = test ]; then
     runner=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
-    export MONO_IOMAP=all
     set +e
-    mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow -parallel none -xml tests/bin/results.xml
+    stubs/run "$runner" tests/bin/Debug/net48/Tests.dll -noshadow -parallel none -xml tests/bin/results.xml
     rc=$?
     set -e
     python3 - <<'PY'

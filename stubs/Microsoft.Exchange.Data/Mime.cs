@@ -183,6 +183,12 @@ namespace Microsoft.Exchange.Data.Mime
             }
         }
 
+        public bool TryGetValue(out string value)
+        {
+            value = inner.Value;
+            return true;
+        }
+
         public void CopyTo(Header destination)
         {
             destination.inner.SetRawValue(inner.RawValue);
@@ -260,6 +266,16 @@ namespace Microsoft.Exchange.Data.Mime
             return FindFirst(id == HeaderId.ContentType ? "Content-Type" : "Content-Disposition");
         }
 
+        public MimeNode LastChild
+        {
+            get { return All().LastOrDefault(); }
+        }
+
+        public IEnumerable<Header> FindAll(string name)
+        {
+            return All().Where(h => h.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
         public void RemoveAll(string name)
         {
             foreach (MimeKit.HeaderList list in lists)
@@ -295,6 +311,19 @@ namespace Microsoft.Exchange.Data.Mime
             newChild.RemoveFromParent();
             newChild.owner = before.owner;
             newChild.owner.Insert(before.owner.IndexOf(before.inner), newChild.inner);
+            return newChild;
+        }
+
+        public MimeNode InsertAfter(Header newChild, MimeNode refChild)
+        {
+            Header after = refChild as Header;
+            if (after == null || after.owner != ListFor(newChild))
+            {
+                return AppendChild(newChild);
+            }
+            newChild.RemoveFromParent();
+            newChild.owner = after.owner;
+            newChild.owner.Insert(after.owner.IndexOf(after.inner) + 1, newChild.inner);
             return newChild;
         }
 

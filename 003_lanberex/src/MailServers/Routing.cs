@@ -5,6 +5,7 @@ using System.Diagnostics;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Routing;
 using Microsoft.Exchange.Data.Transport.Smtp;
+using Microsoft.Exchange.Data.Mime;
 
 using IComCallbackDefinition;
 
