@@ -267,9 +267,14 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Reads the file at once: a file that cannot be read throws here</summary>
         public FileAttachment AddFileAttachment(string name, string fileName)
         {
+            return AddFileAttachment(name, File.ReadAllBytes(fileName));
+        }
+
+        public FileAttachment AddFileAttachment(string name, byte[] content)
+        {
             MimeKit.MimePart part = new MimeKit.MimePart(MimeKit.MimeTypes.GetMimeType(name))
             {
-                Content = new MimeKit.MimeContent(new MemoryStream(File.ReadAllBytes(fileName))),
+                Content = new MimeKit.MimeContent(new MemoryStream(content)),
                 ContentDisposition = new MimeKit.ContentDisposition(MimeKit.ContentDisposition.Attachment),
                 ContentTransferEncoding = MimeKit.ContentEncoding.Base64,
                 FileName = name
@@ -393,6 +398,17 @@ namespace Microsoft.Exchange.WebServices.Data
         public int Size
         {
             get { return path == null ? 0 : (int)new FileInfo(path).Length; }
+        }
+
+        /// <summary>The display names of the To recipients, separated by "; "</summary>
+        public string DisplayTo
+        {
+            get { return string.Join("; ", Message.To.Mailboxes.Select(m => string.IsNullOrEmpty(m.Name) ? m.Address : m.Name)); }
+        }
+
+        public string DisplayCc
+        {
+            get { return string.Join("; ", Message.Cc.Mailboxes.Select(m => string.IsNullOrEmpty(m.Name) ? m.Address : m.Name)); }
         }
 
         public bool HasAttachments

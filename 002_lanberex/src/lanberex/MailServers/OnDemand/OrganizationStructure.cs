@@ -6,6 +6,7 @@ using System.Management.Automation;
 
 using lanberex.Logging;
 using lanberex.MailServers.Constants;
+using lanberex.MailServers.Connectors;
 using lanberex.MailServers.OnDemand;
 using System.Xml;
 

@@ -1,0 +1,9 @@
+namespace MailServers.Scanner.MailScan
+{
+    /// <summary>
+    /// The answer to a mail scan request
+    /// </summary>
+    public struct Response
+    {
+    }
+}
