@@ -65,10 +65,7 @@ public class OrganizationCommandsTests
     [Fact]
     public void Exchange2010AsksForTheTransportServer()
     {
-        string registry = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid().ToString("N"));
-        string setup = Path.Combine(registry, "LocalMachine", "software", "microsoft", "exchangeserver", "v14", "setup");
-        Directory.CreateDirectory(setup);
-        File.WriteAllText(Path.Combine(setup, "values.xml"), "<values>\n<value name=\"MsiInstallPath\"\ntype=\"string\">" + Path.Combine(OnDemandProgram.Root, "stubs", "exchange") + "</value>\n</values>\n");
+        string registry = OnDemandProgram.Registry("exchangeserver/v14");
         string organization = Path.Combine(registry, "organization.json");
         File.WriteAllText(organization, File.ReadAllText(environment["LANBEREX_EXCHANGE_ORG"]).Replace("\"Version\": 15", "\"Version\": 14"));
         environment["LANBEREX_EXCHANGE_ORG"] = organization;
