@@ -18,7 +18,7 @@ dotnet build lanberex.slnx -nologo -v quiet
 if [ -d stubs/native ]; then
     for out in $(find . -path '*/bin/Debug/net48' -type d); do
         for c in stubs/native/*.c; do
-            gcc -shared -fPIC -O2 -o "$out/$(basename "${c%.c}").dll" "$c" -lpthread
+            gcc -shared -fPIC -O2 -o "$out/$(basename "${c%.c}").dll" "$c" -lpthread -ldl
         done
     done
 fi

@@ -7,8 +7,10 @@
  *                                SAFEARRAY back to managed code), so clean reports the mail infected
  *   LANBEREX_ENGINE_REJECT_TEXT  the reject text handed to the connector's SetEmailRejectMessage (550 5.7.1 TEXT)
  *   LANBEREX_ENGINE_BLACKLIST    sender addresses to refuse, separated by ';' or ','
+ * A cleaned file has each signature overwritten with spaces.
  */
 #include <ctype.h>
+#include <stdio.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -77,6 +79,19 @@ static wchar16 *NewBstr(const char *text)
 }
 
 static void FreeBstr(wchar16 *bstr) { free((char *)bstr - 4); }
+
+/* A UTF-16 string as UTF-8 (ASCII kept, others as '?'), backslashes as slashes */
+static char *Narrow(const wchar16 *text)
+{
+    size_t n = 0;
+    while (text && text[n])
+        n++;
+    char *out = malloc(n + 1);
+    for (size_t i = 0; i < n; i++)
+        out[i] = text[i] == '\\' ? '/' : text[i] < 128 ? (char)text[i] : '?';
+    out[n] = 0;
+    return out;
+}
 
 /* Hands the configured reject text to the connector */
 static void SetRejectText(void *callback)
@@ -230,4 +245,64 @@ void IsEmailAddressBlackListed(uint64_t size, const wchar16 *address, int32_t *b
     }
     if (*blackListed)
         SetRejectText(callback);
+}
+
+/* Scans a file; an infected one is handled as LANBEREX_ENGINE_ACTION says */
+int64_t ScanFile(wchar16 *taskId, wchar16 *filePath, wchar16 *realFileName, wchar16 *from, wchar16 *to, wchar16 *subject,
+                 wchar16 *mailbox, wchar16 *folderPath, int objectType, int *quarantined, int *virusIgnored,
+                 wchar16 **removeInfo, wchar16 **actionText, wchar16 **moreInformationText)
+{
+    char *path = Narrow(filePath);
+    FILE *file = fopen(path, "rb");
+    unsigned char *data = NULL;
+    size_t size = 0;
+    if (file)
+    {
+        fseek(file, 0, SEEK_END);
+        size = (size_t)ftell(file);
+        fseek(file, 0, SEEK_SET);
+        data = malloc(size + 1);
+        size = fread(data, 1, size, file);
+        fclose(file);
+    }
+    *quarantined = 0;
+    *virusIgnored = 0;
+    *removeInfo = NewBstr("");
+    *actionText = NewBstr("");
+    *moreInformationText = NewBstr("");
+    int64_t result = SCANRESULT_NOVIR;
+    if (data && Contains(data, size))
+    {
+        const char *action = Action();
+        FreeBstr(*removeInfo);
+        *removeInfo = NewBstr("EICAR-Test-File");
+        if (strcmp(action, "clean") == 0)
+        {
+            size_t n = sizeof(EICAR) - 1;
+            for (size_t i = 0; i + n <= size; i++)
+                if (memcmp(data + i, EICAR, n) == 0)
+                    memset(data + i, ' ', n);
+            file = fopen(path, "wb");
+            if (file)
+            {
+                fwrite(data, 1, size, file);
+                fclose(file);
+            }
+            result = SCANRESULT_VIRCLEANED;
+        }
+        else if (strcmp(action, "delete") == 0)
+            result = SCANRESULT_DELETEOBJECT;
+        else if (strcmp(action, "quarantine") == 0 || strcmp(action, "replace") == 0)
+        {
+            *quarantined = strcmp(action, "quarantine") == 0;
+            FreeBstr(*actionText);
+            *actionText = NewBstr("The attachment $FILENAME was infected with $VIRUS and has been removed.");
+            result = *quarantined ? SCANRESULT_QUAROBJECT : SCANRESULT_REPLACEOBJECT;
+        }
+        else
+            result = SCANRESULT_DELETEMAIL;
+    }
+    free(data);
+    free(path);
+    return result;
 }
