@@ -171,66 +171,51 @@ namespace Microsoft.Exchange.WebServices.Data
             return ((IComparable)actual).CompareTo(Convert.ChangeType(value, actual.GetType()));
         }
 
-        public class IsEqualTo : SearchFilter
+        /// <summary>Compares a property of the item with a value</summary>
+        public abstract class RelationalFilter : SearchFilter
         {
             private PropertyDefinition property;
             private object value;
+            private Func<int?, bool> test;
 
-            public IsEqualTo(PropertyDefinition propertyDefinition, object value_)
+            internal RelationalFilter(PropertyDefinition propertyDefinition, object value_, Func<int?, bool> test_)
             {
                 property = propertyDefinition;
                 value = value_;
+                test = test_;
             }
 
             internal override bool Matches(Item item)
             {
-                return Compare(property, item, value) == 0;
+                return test(Compare(property, item, value));
             }
         }
 
-        public class IsNotEqualTo : IsEqualTo
+        public class IsEqualTo : RelationalFilter
         {
-            public IsNotEqualTo(PropertyDefinition propertyDefinition, object value_) : base(propertyDefinition, value_)
+            public IsEqualTo(PropertyDefinition propertyDefinition, object value) : base(propertyDefinition, value, c => c == 0)
             {
-            }
-
-            internal override bool Matches(Item item)
-            {
-                return !base.Matches(item);
             }
         }
 
-        public class IsGreaterThanOrEqualTo : SearchFilter
+        public class IsNotEqualTo : RelationalFilter
         {
-            private PropertyDefinition property;
-            private object value;
-
-            public IsGreaterThanOrEqualTo(PropertyDefinition propertyDefinition, object value_)
+            public IsNotEqualTo(PropertyDefinition propertyDefinition, object value) : base(propertyDefinition, value, c => c != 0)
             {
-                property = propertyDefinition;
-                value = value_;
-            }
-
-            internal override bool Matches(Item item)
-            {
-                return Compare(property, item, value) >= 0;
             }
         }
 
-        public class IsLessThanOrEqualTo : SearchFilter
+        public class IsGreaterThanOrEqualTo : RelationalFilter
         {
-            private PropertyDefinition property;
-            private object value;
-
-            public IsLessThanOrEqualTo(PropertyDefinition propertyDefinition, object value_)
+            public IsGreaterThanOrEqualTo(PropertyDefinition propertyDefinition, object value) : base(propertyDefinition, value, c => c >= 0)
             {
-                property = propertyDefinition;
-                value = value_;
             }
+        }
 
-            internal override bool Matches(Item item)
+        public class IsLessThanOrEqualTo : RelationalFilter
+        {
+            public IsLessThanOrEqualTo(PropertyDefinition propertyDefinition, object value) : base(propertyDefinition, value, c => c <= 0)
             {
-                return Compare(property, item, value) <= 0;
             }
         }
 

@@ -416,6 +416,15 @@ namespace Microsoft.Exchange.WebServices.Data
             get { return Attachments.Count > 0; }
         }
 
+        internal EmailAddress Sender
+        {
+            get
+            {
+                MimeKit.MailboxAddress from = Message.From.Mailboxes.FirstOrDefault();
+                return from == null ? null : new EmailAddress(from);
+            }
+        }
+
         internal bool IsReadHeader
         {
             get { return string.Equals(Message.Headers["X-Is-Read"], "true", StringComparison.OrdinalIgnoreCase); }
@@ -560,11 +569,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public EmailAddress From
         {
-            get
-            {
-                MimeKit.MailboxAddress from = Message.From.Mailboxes.FirstOrDefault();
-                return from == null ? null : new EmailAddress(from);
-            }
+            get { return Sender; }
         }
 
         public EmailAddressCollection ToRecipients
@@ -636,11 +641,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public EmailAddress From
         {
-            get
-            {
-                MimeKit.MailboxAddress from = Message.From.Mailboxes.FirstOrDefault();
-                return from == null ? null : new EmailAddress(from);
-            }
+            get { return Sender; }
         }
     }
 }

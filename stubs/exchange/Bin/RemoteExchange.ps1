@@ -98,6 +98,15 @@ function Get-PublicFolder
 
 # Permissions: users, management scopes, role assignments, public folder and AD permissions, recorded in the file
 
+# Removes the record of that name (or of the piped object's name) from a list of the file
+function Remove-ExchangeRecord([string]$list, $identity)
+{
+    $name = if ($identity.Name) { $identity.Name } else { "$identity" }
+    $organization = Read-ExchangeOrganization
+    $organization.$list = @($organization.$list | Where-Object { $_.Name -ne $name })
+    Save-ExchangeOrganization $organization
+}
+
 function Get-User
 {
     [CmdletBinding()]
@@ -133,13 +142,7 @@ function Remove-ManagementScope
 {
     [CmdletBinding()]
     param([Parameter(ValueFromPipeline = $true, Position = 0)]$Identity, [switch]$Confirm)
-    process
-    {
-        $name = if ($Identity.Name) { $Identity.Name } else { "$Identity" }
-        $organization = Read-ExchangeOrganization
-        $organization.ManagementScopes = @($organization.ManagementScopes | Where-Object { $_.Name -ne $name })
-        Save-ExchangeOrganization $organization
-    }
+    process { Remove-ExchangeRecord 'ManagementScopes' $Identity }
 }
 
 function Get-ManagementRoleAssignment
@@ -168,13 +171,7 @@ function Remove-ManagementRoleAssignment
 {
     [CmdletBinding()]
     param([Parameter(ValueFromPipeline = $true, Position = 0)]$Identity, [switch]$Confirm)
-    process
-    {
-        $name = if ($Identity.Name) { $Identity.Name } else { "$Identity" }
-        $organization = Read-ExchangeOrganization
-        $organization.RoleAssignments = @($organization.RoleAssignments | Where-Object { $_.Name -ne $name })
-        Save-ExchangeOrganization $organization
-    }
+    process { Remove-ExchangeRecord 'RoleAssignments' $Identity }
 }
 
 function Get-PublicFolderClientPermission
