@@ -350,11 +350,6 @@ namespace Microsoft.Exchange.Data.Transport.Email
             address = address_;
         }
 
-        public string DisplayName
-        {
-            get { return address.Name ?? ""; }
-        }
-
         public string SmtpAddress
         {
             get { return address.Address; }

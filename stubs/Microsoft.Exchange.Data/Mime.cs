@@ -165,15 +165,6 @@ namespace Microsoft.Exchange.Data.Mime
             get { return inner.Value; }
         }
 
-        public override MimeNode NextSibling
-        {
-            get
-            {
-                int index = owner == null ? -1 : owner.IndexOf(inner);
-                return index < 0 || index + 1 >= owner.Count ? null : new Header(owner[index + 1], owner);
-            }
-        }
-
         public override void RemoveFromParent()
         {
             if (owner != null)

@@ -135,11 +135,8 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         internal EmailAddress(MimeKit.MailboxAddress mailbox)
         {
-            Name = mailbox.Name;
             Address = mailbox.Address;
         }
-
-        public string Name { get; private set; }
 
         public string Address { get; private set; }
 
@@ -493,7 +490,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         internal void RemoveEntity(MimeKit.MimeEntity entity)
         {
-            foreach (MimeKit.Multipart multipart in new[] { Message.Body }.Concat(Message.BodyParts).OfType<MimeKit.Multipart>().Concat(Multiparts(Message.Body)))
+            foreach (MimeKit.Multipart multipart in Multiparts(Message.Body))
             {
                 if (multipart.Remove(entity))
                 {

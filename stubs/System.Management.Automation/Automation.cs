@@ -115,11 +115,6 @@ namespace System.Management.Automation
 
         public event EventHandler<DataAddedEventArgs> DataAdded;
 
-        public int Count
-        {
-            get { lock (items) { return items.Count; } }
-        }
-
         public T this[int index]
         {
             get { lock (items) { return items[index]; } }
@@ -184,8 +179,6 @@ namespace System.Management.Automation
 
         public PSDataStreams Streams { get; private set; }
 
-        public bool HadErrors { get; private set; }
-
         public PowerShell AddScript(string script)
         {
             pipeline.Append(pipeline.Length > 0 ? " | " : "").Append(". { ").Append(script).Append(" }");
@@ -218,7 +211,6 @@ namespace System.Management.Automation
                 catch (Exception e)
                 {
                     Streams.Error.Add(new ErrorRecord(e.Message));
-                    HadErrors = true;
                 }
                 finally
                 {
@@ -228,11 +220,6 @@ namespace System.Management.Automation
             worker.IsBackground = true;
             worker.Start();
             return new AsyncResult(completed);
-        }
-
-        public void EndInvoke(IAsyncResult asyncResult)
-        {
-            asyncResult.AsyncWaitHandle.WaitOne();
         }
 
         /// <summary>Stops the running pipeline: its runspace's process ends</summary>
@@ -247,8 +234,7 @@ namespace System.Management.Automation
 
         private void Run(PSDataCollection<PSObject> output)
         {
-            bool errors = Runspace.Execute(pipeline.ToString(), item => output.Add(item), message => Streams.Error.Add(new ErrorRecord(message)));
-            HadErrors |= errors;
+            Runspace.Execute(pipeline.ToString(), item => output.Add(item), message => Streams.Error.Add(new ErrorRecord(message)));
         }
 
         public void Dispose()
@@ -339,12 +325,11 @@ namespace System.Management.Automation.Runspaces
             }
         }
 
-        /// <summary>Runs a pipeline; returns whether it wrote errors</summary>
-        internal bool Execute(string script, Action<PSObject> output, Action<string> error)
+        /// <summary>Runs a pipeline</summary>
+        internal void Execute(string script, Action<PSObject> output, Action<string> error)
         {
             lock (runLock)
             {
-                bool errors = false;
                 process.StandardInput.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(script)));
                 process.StandardInput.Flush();
                 JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
@@ -357,16 +342,13 @@ namespace System.Management.Automation.Runspaces
                     }
                     else if (line.StartsWith("##PSE#"))
                     {
-                        errors = true;
                         error(line.Substring(6));
                     }
                 }
                 if (line == null)
                 {
-                    errors = true;
                     error("The PowerShell process has ended.");
                 }
-                return errors;
             }
         }
 
