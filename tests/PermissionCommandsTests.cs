@@ -70,6 +70,21 @@ public class PermissionCommandsTests : IDisposable
     }
 
     [Fact]
+    public void AddPublicFolderOnExchange2010NamesTheServer()
+    {
+        environment["MONO_REGISTRY_PATH"] = OnDemandProgram.Registry("exchangeserver/v14");
+        try
+        {
+            Assert.Equal(0, Run("-addPublicFolder", "-user=scan"));
+        }
+        finally
+        {
+            Directory.Delete(environment["MONO_REGISTRY_PATH"], true);
+        }
+        Assert.Equal(new[] { @"Identity=\Projects User=scan AccessRights=Owner", @"Identity=\Projects\Alpha User=scan AccessRights=Owner" }, Records("PublicFolderPermissions"));
+    }
+
+    [Fact]
     public void PermissionsBeforeScanGrantsImpersonation()
     {
         Assert.Equal(0, Run("-permissionsBeforeScan", "-user=scan"));

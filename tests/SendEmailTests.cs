@@ -24,13 +24,13 @@ public class SendEmailTests : IDisposable
     }
 
     // The service is cached per account: each test sends as a sender of its own
-    private int Send(string sender, string url, string attachments = "", string names = "", string mails = "", bool delete = false)
+    private int Send(string sender, string url, string attachments = "", string names = "", string mails = "", bool delete = false, string recipients = "bob@contoso.com;carol@contoso.com")
     {
         Directory.CreateDirectory(Path.Combine(store, sender + "@contoso.com"));
         SendEmail.SendEmailWebServices service = new SendEmail.SendEmailWebServices();
         service.Init(sender, "secret", "contoso.com", url);
         service.SetUserMail(sender + "@contoso.com");
-        return service.SendEmail("Report", "<p>Body</p>", "bob@contoso.com;carol@contoso.com", attachments, names, mails, delete, "X-Scan-Id", "42", "");
+        return service.SendEmail("Report", "<p>Body</p>", recipients, attachments, names, mails, delete, "X-Scan-Id", "42", "");
     }
 
     private string File(string path, string content)
@@ -45,13 +45,16 @@ public class SendEmailTests : IDisposable
     {
         string report = File("report.txt", "numbers");
         string notes = File("notes.txt", "notes");
-        string mail = File("forwarded.eml", "From: dave@contoso.com\r\nSubject: Forwarded note\r\n\r\nforwarded body\r\n");
+        string mail = File("forwarded.eml", "From: dave@contoso.com\nSubject: Forwarded note\n\nforwarded body\n");
 
         Assert.Equal(0, Send("alice", "", report + ";" + notes, "Quarterly.txt", mail));
 
         foreach (string mailbox in new[] { "bob@contoso.com/Inbox", "carol@contoso.com/Inbox", "alice@contoso.com/Sent Items" })
         {
             string delivered = System.IO.File.ReadAllText(Directory.GetFiles(Path.Combine(store, mailbox), "*.eml").Single());
+            MemoryStream attached = new MemoryStream();
+            MimeKit.MimeMessage.Load(Directory.GetFiles(Path.Combine(store, mailbox), "*.eml").Single()).BodyParts.OfType<MimeKit.MessagePart>().Single().Message.WriteTo(attached);
+            Assert.Equal(System.IO.File.ReadAllBytes(mail), attached.ToArray());
             Assert.Contains("X-Scan-Id: 42", delivered);
             Assert.Contains("filename=Quarterly.txt", delivered);
             Assert.Contains("filename=notes.txt", delivered);
@@ -59,6 +62,13 @@ public class SendEmailTests : IDisposable
             Assert.Contains("From: alice@contoso.com", delivered);
         }
         Assert.True(System.IO.File.Exists(report));
+    }
+
+    [Fact]
+    public void AMailWithoutRecipientsCannotBeSent()
+    {
+        Assert.Equal(9, Send("gina", "", recipients: ""));
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(store, "gina@contoso.com")));
     }
 
     [Fact]

@@ -587,6 +587,10 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Delivers the mail into each recipient mailbox's Inbox and keeps a copy in the sender's Sent Items</summary>
         public void SendAndSaveCopy()
         {
+            if (Message.To.Count + Message.Cc.Count == 0)
+            {
+                throw new ServiceResponseException(ServiceError.ErrorInvalidRecipients, "At least one recipient is required, but none were found.");
+            }
             string sender = service.MailboxPath(null);
             Attachments.AddPendingItems();
             Message.From.Clear();

@@ -63,6 +63,7 @@ namespace Microsoft.Exchange.WebServices.Data
         ErrorImpersonateUserDenied,
         ErrorImpersonationDenied,
         ErrorImpersonationFailed,
+        ErrorInvalidRecipients,
         ErrorItemNotFound,
         ErrorNonExistentMailbox
     }

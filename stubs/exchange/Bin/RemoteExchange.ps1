@@ -92,7 +92,7 @@ function Get-TransportServer
 function Get-PublicFolder
 {
     [CmdletBinding()]
-    param([string]$Identity = '\', [switch]$Recurse)
+    param([string]$Identity = '\', [switch]$Recurse, [string]$Server)
     (Read-ExchangeOrganization).PublicFolders
 }
 

@@ -353,7 +353,7 @@ namespace SendEmailWebServices.Utilitiy
                             emailStream.SetLength(stream.Length);
                             stream.Read(emailStream.GetBuffer(), 0, (int)stream.Length);
                             emailAttachment.Item.MimeContent = new MimeContent();
-                            emailAttachment.Item.MimeContent.Content = emailStream.GetBuffer();
+                            emailAttachment.Item.MimeContent.Content = emailStream.ToArray();
                             emailStream.Close();
 
                             emailStream = null;  
