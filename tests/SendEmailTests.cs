@@ -51,9 +51,10 @@ public class SendEmailTests : IDisposable
 
         foreach (string mailbox in new[] { "bob@contoso.com/Inbox", "carol@contoso.com/Inbox", "alice@contoso.com/Sent Items" })
         {
-            string delivered = System.IO.File.ReadAllText(Directory.GetFiles(Path.Combine(store, mailbox), "*.eml").Single());
+            string file = Directory.GetFiles(Path.Combine(store, mailbox), "*.eml").Single();
+            string delivered = System.IO.File.ReadAllText(file);
             MemoryStream attached = new MemoryStream();
-            MimeKit.MimeMessage.Load(Directory.GetFiles(Path.Combine(store, mailbox), "*.eml").Single()).BodyParts.OfType<MimeKit.MessagePart>().Single().Message.WriteTo(attached);
+            MimeKit.MimeMessage.Load(file).BodyParts.OfType<MimeKit.MessagePart>().Single().Message.WriteTo(attached);
             Assert.Equal(System.IO.File.ReadAllBytes(mail), attached.ToArray());
             Assert.Contains("X-Scan-Id: 42", delivered);
             Assert.Contains("filename=Quarterly.txt", delivered);
