@@ -122,6 +122,31 @@ public class TransportAgentsTests : IDisposable
     }
 
     [Fact]
+    public void HubClearsTheAuthHeaderOfAnAnonymousSender()
+    {
+        string domain = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
+        long now = DateTime.UtcNow.Ticks / 10000000;
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, "X-EndpointSecurity-0xde81-ATH: " + now + "@" + domain + "@ceo\r\n" + File.ReadAllText("clean.eml"));
+        MailItem mail = Mail(path, "mallory@fabrikam.com", "bob@contoso.com");
+        File.Delete(path);
+        Assert.Null(Receive(new HubSmtp(), server, mail, null));
+        Assert.False(new AuthInfo().LoadFrom(mail));
+    }
+
+    [Fact]
+    public void AgentsScanTheWholeOfALargeMail()
+    {
+        string large = "From: m@fabrikam.com\r\nSubject: large\r\n\r\n" + string.Concat(Enumerable.Repeat(new string('a', 76) + "\r\n", 2000))
+            + "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*\r\n";
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, large);
+        Assert.NotNull(Receive(new EdgeSmtp(), server, Mail(path, "m@fabrikam.com", "bob@contoso.com"), null));
+        Assert.True(Route(Mail(path, "m@fabrikam.com", "bob@contoso.com")));
+        File.Delete(path);
+    }
+
+    [Fact]
     public void AuthHeaderRoundTripsAndStaleOnesAreRefused()
     {
         MailItem mail = Mail("clean.eml", "alice@contoso.com", "bob@contoso.com");

@@ -81,8 +81,8 @@ class Program
             RoutingAgent agent = routingFactory.CreateAgent(server);
             SubmittedMessageEventSource submitted = new SubmittedMessageEventSource();
             agent.RaiseSubmittedMessage(submitted, new QueuedMessageEventArgs(mail));
-            accepted = !submitted.Deleted;
-            Console.WriteLine("submitted message: " + (accepted ? "accepted" : "deleted"));
+            accepted = !submitted.Deleted && !submitted.Deferred.HasValue;
+            Console.WriteLine("submitted message: " + (submitted.Deleted ? "deleted" : submitted.Deferred.HasValue ? "deferred " + submitted.Deferred.Value : "accepted"));
             routingFactory.Close();
         }
 

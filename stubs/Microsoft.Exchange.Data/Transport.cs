@@ -117,9 +117,10 @@ namespace Microsoft.Exchange.Data.Transport
 
         public IDictionary<string, object> Properties { get; private set; }
 
+        /// <summary>A stream over the stored mail: like any stream, one Read may return fewer bytes than asked</summary>
         public Stream GetMimeReadStream()
         {
-            MemoryStream stream = new MemoryStream();
+            MemoryStream stream = new BlockReadStream();
             Message.MimeDocument.WriteTo(stream);
             stream.Position = 0;
             return stream;
@@ -129,6 +130,14 @@ namespace Microsoft.Exchange.Data.Transport
         public Stream GetMimeWriteStream()
         {
             return new ClosingStream(written => Message = EmailMessage.Create(written));
+        }
+    }
+
+    class BlockReadStream : MemoryStream
+    {
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return base.Read(buffer, offset, Math.Min(count, 65536));
         }
     }
 
@@ -392,9 +401,16 @@ namespace Microsoft.Exchange.Data.Transport.Routing
     {
         public bool Deleted { get; private set; }
 
+        public TimeSpan? Deferred { get; private set; }
+
         public void Delete()
         {
             Deleted = true;
+        }
+
+        public void Defer(TimeSpan waitTime)
+        {
+            Deferred = waitTime;
         }
     }
 

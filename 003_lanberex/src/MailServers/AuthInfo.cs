@@ -122,7 +122,8 @@ namespace lanberex.MailServers
 
                 if (headerFields.Length >= 3 && headerFields[1] == LocalDomain)
                 {
-                    long timeStamp = long.Parse(headerFields[0]);
+                    long timeStamp;
+                    long.TryParse(headerFields[0], out timeStamp);
                     long timeDiff = (System.DateTime.UtcNow.Ticks / 10000000) - timeStamp;
                     if (timeDiff >= 0 && timeDiff <= 300)
                     {
@@ -177,9 +178,10 @@ namespace lanberex.MailServers
             Header authHeader;
 
             authHeader = headerList.FindFirst(authHeaderName);
-            if (null != authHeader)
+            // a header is passed through only from an authenticated sender; any other sender's is cleared below
+            if (null != authHeader && IsAuthenticated)
             {
-                logger.Trace(dbgPrefix, "Found auth-header: ", authHeader.Value);
+                logger.Trace(dbgPrefix, "Found auth-header: {0}", authHeader.Value);
 
                 AuthInfo ai = new AuthInfo();
                 if (ai.ProcessHeaders(headerList, false))

@@ -62,6 +62,7 @@ namespace lanberex.MailServers
                 }
                 catch(Exception e)
                 {
+                    new lanberex.Logging.Logger().Error("Connector::InitConnectorInProc", "Exception: {0}", e);
                     return;
                 }
             }

@@ -55,15 +55,15 @@ namespace lanberex.MailServers
             for (int i = 0; i < keys.Length; i++)
             {
                 string sRegKey = "SOFTWARE\\Microsoft\\" + keys[i];
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(sRegKey, false);
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(sRegKey, false))
                 if (null != regKey)
                 {
-                    mailbox = (null != regKey.OpenSubKey("MailboxRole", false));
-                    hub = (null != regKey.OpenSubKey("HubTransportRole", false));
-                    edge = (null != regKey.OpenSubKey("EdgeTransportRole", false));
+                    using (RegistryKey roleKey = regKey.OpenSubKey("MailboxRole", false)) mailbox = (null != roleKey);
+                    using (RegistryKey roleKey = regKey.OpenSubKey("HubTransportRole", false)) hub = (null != roleKey);
+                    using (RegistryKey roleKey = regKey.OpenSubKey("EdgeTransportRole", false)) edge = (null != roleKey);
                     version = versions[i];
 
-                    RegistryKey setupKey = regKey.OpenSubKey("Setup");
+                    using (RegistryKey setupKey = regKey.OpenSubKey("Setup"))
                     if (null != setupKey)
                     {
                         installPath = setupKey.GetValue("MsiInstallPath").ToString();

@@ -139,7 +139,8 @@ namespace lanberex.MailServers
         {
             try
             {
-                if (mailItem.Message.RootPart.GetContentReadStream().Length > 0)
+                using (System.IO.Stream content = mailItem.Message.RootPart.GetContentReadStream())
+                if (content.Length > 0)
                 {
                     return false;
                 }

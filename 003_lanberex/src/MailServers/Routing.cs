@@ -33,6 +33,7 @@ namespace lanberex.MailServers
             private Context logOnSubmittedMessage;
             private SmtpServer smtpServer;
             private Logger logger = new Logger();
+            private static readonly TimeSpan DeferOnError = TimeSpan.FromMinutes( 5 );
 
             public Session( SmtpServer _smtpServer )
             {
@@ -106,6 +107,7 @@ namespace lanberex.MailServers
                     logger.Trace( "Routing::Session::OnSubmittedMessage", "Message delivered via {0}", mailItem.InboundDeliveryMethod.ToString() );
                     
                     emailType = TransportSDK.GetEmailType( smtpServer, mailItem ); 
+                    sEncoding = mailItem.Message.Body.CharsetName;
                     logger.Trace( "Routing::Session::OnSubmittedMessage", "Email is {0}", emailType.ToString() );
 
                     // Agent will not scan authentication test messages from the Exchange management pack
@@ -126,9 +128,14 @@ namespace lanberex.MailServers
                     pSession = Connector.CreateSession();
                     sessionCreated = true;
                     logger.Trace( "Routing::Session::OnSubmittedMessage", "Calling Connector::WriteRawData" );
-                    Stream streamMimeReadEmail = mailItem.GetMimeReadStream();
-                    byte[] rawData = new byte[ streamMimeReadEmail.Length ];
-                    streamMimeReadEmail.Read( rawData, 0, rawData.Length );
+                    byte[] rawData;
+                    using ( Stream streamMimeReadEmail = mailItem.GetMimeReadStream() )
+                    {
+                        rawData = new byte[ streamMimeReadEmail.Length ];
+                        int read, offset = 0;
+                        while ( offset < rawData.Length && ( read = streamMimeReadEmail.Read( rawData, offset, rawData.Length - offset ) ) > 0 )
+                            offset += read;
+                    }
                     Connector.SetRequestObject( pSession, rawData, (int)rawData.Length );
                     string sSubject = mailItem.Message.Subject;
                     string sFrom = mailItem.FromAddress.LocalPart;
@@ -199,10 +206,12 @@ namespace lanberex.MailServers
                 catch ( System.Runtime.InteropServices.COMException E )
                 {
                     logger.Fatal( "Routing::Session::OnSubmittedMessage", "Exception: " + E.ToString() );
+                    source.Defer( DeferOnError ); // an unscanned mail is not delivered, it is tried again later
                 }// catch
                 catch ( Exception E )
                 {
                     logger.Fatal( "Routing::Session::OnSubmittedMessage", "Exception: " + E.ToString() );
+                    source.Defer( DeferOnError );
                 } // catch
                 finally
                 {
@@ -227,7 +236,9 @@ namespace lanberex.MailServers
                     StreamWriter streamWriter = null;
                     try
                     {
-                        streamWriter = new StreamWriter( memoryStream, System.Text.Encoding.GetEncoding( sEncoding ) );
+                        System.Text.Encoding encoding = System.Text.Encoding.GetEncoding( sEncoding );
+                        // UTF-8 without a byte-order mark, so the mail starts with its headers
+                        streamWriter = new StreamWriter( memoryStream, encoding is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding( false ) : encoding );
                     }
                     catch ( Exception )
                     {

@@ -44,9 +44,14 @@ namespace lanberex.MailServers
 
                 log.Trace("Calling Connector::WriteRawData");
 
-                System.IO.Stream mimeStream = mailItem.GetMimeReadStream();
-                byte[] rawData = new byte[mimeStream.Length];
-                mimeStream.Read(rawData, 0, rawData.Length);
+                byte[] rawData;
+                using (System.IO.Stream mimeStream = mailItem.GetMimeReadStream())
+                {
+                    rawData = new byte[mimeStream.Length];
+                    int read, offset = 0;
+                    while (offset < rawData.Length && (read = mimeStream.Read(rawData, offset, rawData.Length - offset)) > 0)
+                        offset += read;
+                }
 
                 Connector.SetRequestObject(pSession, rawData, rawData.Length);
 
@@ -170,6 +175,7 @@ namespace lanberex.MailServers
             catch (System.Exception e)
             {
                 log.Fatal("Exception: " + e.ToString());
+                source.RejectMessage(new SmtpResponse("451", "4.3.0", "Email could not be scanned!")); // the sender tries again later
                 ReleaseExchange();
                 return;
             }
@@ -210,7 +216,9 @@ namespace lanberex.MailServers
                 System.IO.StreamWriter streamWriter = null;
                 try
                 {
-                    streamWriter = new System.IO.StreamWriter(memoryStream, System.Text.Encoding.GetEncoding(sEncoding));
+                    System.Text.Encoding encoding = System.Text.Encoding.GetEncoding(sEncoding);
+                    // UTF-8 without a byte-order mark, so the mail starts with its headers
+                    streamWriter = new System.IO.StreamWriter(memoryStream, encoding is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding(false) : encoding);
                 }
                 catch (System.Exception e)
                 {
