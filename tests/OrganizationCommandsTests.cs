@@ -33,6 +33,7 @@ public class OrganizationCommandsTests
         XElement[] databases = mbx2.Element("databases").Elements("database").ToArray();
         Assert.Equal(new[] { "Archive", "Recovery" }, databases.Select(d => Value(d, "identity")));
         Assert.Equal("scan@fabrikam.com", Value(databases[1].Descendants("mailbox").Single(), "primarySmtpAddress"));
+        Assert.Equal("True", Value(databases[1].Descendants("mailbox").Single(), "enabled"));
         Assert.Equal(4, servers.Descendants("mailbox").Count());
         Assert.DoesNotContain(servers.Descendants("primarySmtpAddress"), a => a.Attribute("value").Value.StartsWith("Discovery"));
     }

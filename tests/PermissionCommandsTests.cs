@@ -109,4 +109,15 @@ public class PermissionCommandsTests : IDisposable
         Assert.Contains(@"Identity=CN=Archive,DC=fabrikam,DC=com User=scan ExtendedRights=ms-Exch-EPI-May-Impersonate", permissions);
         Assert.Empty(Records("RoleAssignments"));
     }
+
+    [Fact]
+    public void AScriptThatFillsTheErrorPipeRunsToItsEnd()
+    {
+        int exitCode = 0;
+        System.Threading.Tasks.Task<bool> run = System.Threading.Tasks.Task.Run(() =>
+            lanberex.MailServers.OnDemand.Utilities.ExecutePowerShellScript("[Console]::Error.Write('e' * 200000); 'done'; exit 3", false, ref exitCode));
+        Assert.True(run.Wait(120000));
+        Assert.True(run.Result);
+        Assert.Equal(3, exitCode);
+    }
 }

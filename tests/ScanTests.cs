@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using lanberex.MailServers.OnDemand;
 using Xunit;
 
 public class ScanTests : IDisposable
@@ -41,10 +43,10 @@ public class ScanTests : IDisposable
         File.WriteAllText(Store(path), "From: m@example.net\r\nTo: ann@fabrikam.com\r\nSubject: " + Path.GetFileName(path) + "\r\nDate: " + date + "\r\n" + headers + "MIME-Version: 1.0\r\n" + body);
     }
 
-    private int Scan(string restrict, string mailboxes = "ann@fabrikam.com")
+    private int Scan(string restrict, string mailboxes = "ann@fabrikam.com", string objects = "<emails />")
     {
         string config = "<ondemand><task id=\"t\" /><user name=\"scan\" domain=\"fabrikam.com\" password=\"p\" email=\"scan@fabrikam.com\" ewsURL=\"" + new Uri(Store("")).AbsoluteUri + "\" />"
-            + "<restrict " + restrict + " /><scan><objects><emails /></objects><target><mailboxes>"
+            + "<restrict " + restrict + " /><scan><objects>" + objects + "</objects><target><mailboxes>"
             + string.Concat(mailboxes.Split(' ').Select(m => "<mailbox identity=\"" + m + "\" />")) + "</mailboxes></target></scan></ondemand>";
         string output;
         return OnDemandProgram.Run(environment, config, out output, "-xconfig");
@@ -118,5 +120,28 @@ public class ScanTests : IDisposable
         Item("ann@fabrikam.com/Inbox/infected.eml", true);
         Assert.Equal(-1 & 0xFF, Scan("", "cat@fabrikam.com ann@fabrikam.com"));
         Assert.False(File.Exists(Store("ann@fabrikam.com/Inbox/infected.eml")));
+    }
+
+    [Fact]
+    public void AnAttachmentReportedInfectedIsRemovedFromAContact()
+    {
+        environment["LANBEREX_ENGINE_ACTION"] = "report";
+        Item("ann@fabrikam.com/Contacts/card.eml", true, headers: "X-Item-Class: IPM.Contact\r\n");
+        Assert.Equal(0, Scan("", objects: "<contacts />"));
+        string contact = File.ReadAllText(Store("ann@fabrikam.com/Contacts/card.eml"));
+        Assert.DoesNotContain("file.bin", contact);
+        Assert.DoesNotContain("WDVPIVAl", contact);
+    }
+
+    [Fact]
+    public void WaitAllWaitsForEveryHandleUntilTheStopHandle()
+    {
+        ManualResetEvent stop = new ManualResetEvent(false);
+        WatchExternalStop watch = new WatchExternalStop(stop);
+        List<WaitHandle> handles = new List<WaitHandle> { new ManualResetEvent(true), new ManualResetEvent(true) };
+        Assert.True(watch.WaitAll(handles, 5000));
+        handles.Add(new ManualResetEvent(false));
+        stop.Set();
+        Assert.False(watch.WaitAll(handles));
     }
 }

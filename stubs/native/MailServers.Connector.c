@@ -3,8 +3,9 @@
  * It finds the EICAR test signature in a raw mail (also inside base64 and quoted-printable parts) and in files.
  * Settings (environment):
  *   LANBEREX_ENGINE_ACTION       what to do with an infected object: clean, delete, quarantine, replace, deletemail
- *                                (default deletemail); a whole mail is never cleaned here (Mono cannot hand a
- *                                SAFEARRAY back to managed code), so clean reports the mail infected
+ *                                (default deletemail), or report (treat nothing, report it infected); a whole mail is
+ *                                never cleaned here (Mono cannot hand a SAFEARRAY back to managed code), so clean
+ *                                reports the mail infected
  *   LANBEREX_ENGINE_REJECT_TEXT  the reject text handed to the connector's SetEmailRejectMessage (550 5.7.1 TEXT)
  *   LANBEREX_ENGINE_BLACKLIST    sender addresses to refuse, separated by ';' or ','
  * A cleaned file has each signature overwritten with spaces.
@@ -222,7 +223,7 @@ int64_t ProcessDataEXCHANGE(Session *session, void *callback, int64_t *avResult)
         return SCANRESULT_QUAROBJECT;
     if (strcmp(action, "replace") == 0)
         return SCANRESULT_REPLACEOBJECT;
-    if (strcmp(action, "clean") == 0)
+    if (strcmp(action, "clean") == 0 || strcmp(action, "report") == 0)
         return SCANRESULT_VIRPRESENT;
     return SCANRESULT_DELETEMAIL;
 }
@@ -292,6 +293,8 @@ int64_t ScanFile(wchar16 *taskId, wchar16 *filePath, wchar16 *realFileName, wcha
         }
         else if (strcmp(action, "delete") == 0)
             result = SCANRESULT_DELETEOBJECT;
+        else if (strcmp(action, "report") == 0)
+            result = SCANRESULT_VIRPRESENT;
         else if (strcmp(action, "quarantine") == 0 || strcmp(action, "replace") == 0)
         {
             *quarantined = strcmp(action, "quarantine") == 0;

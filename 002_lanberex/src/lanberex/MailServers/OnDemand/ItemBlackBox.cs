@@ -61,7 +61,8 @@ namespace lanberex.MailServers.OnDemand
 
             disposed = true;
 
-            Flush();
+            if (wasModified)
+                Flush();
 
             foreach (AttachmentInfo ai in this.listAttachments)
                 File.Delete(ai.TempFileLocation);

@@ -292,7 +292,7 @@ namespace lanberex.MailServers.OnDemand
 					database.LoadFrom(obj);
 					this.AddOrGetServer(database.serverName).databases.Add(database.identity, database);
 				}
-				string tailCommand = "| select identity,DisplayName,OrganizationalUnit,PrimarySmtpAddress,DistinguishedName,Database,ServerName";
+				string tailCommand = "| select identity,DisplayName,IsMailboxEnabled,OrganizationalUnit,PrimarySmtpAddress,DistinguishedName,Database,ServerName";
 				string scriptGetMailBox = "Get-MailBox -IgnoreDefaultScope -ResultSize unlimited | Where-Object { $_.RecipientTypeDetails -ne \"DiscoveryMailbox\" }" + tailCommand;
 
 				xps.InvokeScriptAsync(scriptGetMailBox + tailCommand, this.AddMailbox);

@@ -231,7 +231,7 @@ namespace lanberex.MailServers.OnDemand
                     if (!Settings.Target.ShouldParsePublicFolder(folder))
                     {
                         Settings.progress.IncrementScannedPublicFolders();
-                        logger.Trace("Skipping folder {0}", f.DisplayName);
+                        logger.Trace("Parse::ScanPublicFolders", "Skipping folder {0}", f.DisplayName);
                         continue;
                     }
 
@@ -472,6 +472,7 @@ namespace lanberex.MailServers.OnDemand
                             folder, sub.ChildFolderCount, sub.FolderClass != null ? sub.FolderClass.ToString() : "<null>");
 
                         int nRet = ScanFolder(sub, out nNumTotalItems, scanContext);
+                        a_nNumTotalItems += nNumTotalItems;
                         if (nRet != Constants.Errors.ERROR_SUCCESS)
                         {
                             retValue = nRet;

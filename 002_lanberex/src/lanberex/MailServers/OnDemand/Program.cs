@@ -420,17 +420,19 @@ namespace lanberex.MailServers.OnDemand
                     if (Settings.Target.PublicFolders.Count > 0)
                     {
                         c.Trace("Granting public folder scan permissions");
-                        result = ImpersonatedScripts.AddPublicFoldersAccessToScanUser(manager.StoppedEvent);
-                        if(result != Errors.ERROR_SUCCESS)
-                            c.Error("Public folder permissions failed, error {0}", result);
+                        int folderResult = ImpersonatedScripts.AddPublicFoldersAccessToScanUser(manager.StoppedEvent);
+                        if(folderResult != Errors.ERROR_SUCCESS)
+                            c.Error("Public folder permissions failed, error {0}", folderResult);
 
-                        if (result != Errors.ERROR_INTERRUPTED && result != Errors.ERROR_TIMEOUT)
+                        if (folderResult != Errors.ERROR_INTERRUPTED && folderResult != Errors.ERROR_TIMEOUT)
                         {
                             using (IStatusReporter reporter = new IStatusReporter())
                             {
-                                reporter.SetUserStatus(Settings.userCredentials.name + "@" + Settings.userCredentials.domain, (result == Errors.ERROR_SUCCESS), result);
+                                reporter.SetUserStatus(Settings.userCredentials.name + "@" + Settings.userCredentials.domain, (folderResult == Errors.ERROR_SUCCESS), folderResult);
                             }
                         }
+                        if (result == Errors.ERROR_SUCCESS)
+                            result = folderResult; // the first failure is the one the scan reports
 
                         using (ExchangePowerShell.Invoker xps = ExchangePowerShell.Create(true, true))
                         {

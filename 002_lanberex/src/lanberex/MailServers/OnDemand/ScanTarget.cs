@@ -106,10 +106,12 @@ namespace lanberex.MailServers.OnDemand
             string ret = "";
             try
             {
-                System.DirectoryServices.DirectoryEntry de = new System.DirectoryServices.DirectoryEntry(ldapUser);
-                System.DirectoryServices.DirectorySearcher ds = new System.DirectoryServices.DirectorySearcher(de);
-                System.DirectoryServices.SearchResult sr = ds.FindOne();
-                ret = sr.Properties["mail"][0].ToString();
+                using (System.DirectoryServices.DirectoryEntry de = new System.DirectoryServices.DirectoryEntry(ldapUser))
+                using (System.DirectoryServices.DirectorySearcher ds = new System.DirectoryServices.DirectorySearcher(de))
+                {
+                    System.DirectoryServices.SearchResult sr = ds.FindOne();
+                    ret = sr.Properties["mail"][0].ToString();
+                }
             }
 
             catch (Exception e)

@@ -432,6 +432,7 @@ namespace lanberex.MailServers.OnDemand
                         context.wasItemModified = true;
                         context.knownToBeClean = false;
                         break;
+                    case ScanResultConstants.SCANRESULT_VIRPRESENT:
                     case ScanResultConstants.SCANRESULT_DELETEOBJECT:
                         // remove infected attachment
                         itembb.ToRemove(attachment);
@@ -626,6 +627,7 @@ namespace lanberex.MailServers.OnDemand
                         logScanEmail.Trace("Unexpected scan result {0} for \"{1}\"", eRes, email.Subject);
                         throw new Exception("Invalid scan result " + eRes.ToString() + " returned by ExchangeConnector!");
                 }
+                success = true;
             }
             catch (Exception ex)
             {
@@ -701,7 +703,7 @@ namespace lanberex.MailServers.OnDemand
                             // remove email 
                             contextOfScan.parser.DeleteItem(context.scanContext);
                             context.knownToBeClean = false;
-                            break;
+                            return true; // the item is gone, and its attachments with it
                         default:
                             logScanPost.Error("Unknown scan result [" + bOK.ToString() + "] when scanning body!");
                             break;

@@ -268,7 +268,7 @@ namespace lanberex.MailServers.OnDemand
 
             WaitHandle[] waitHandles = new WaitHandle[2];
             waitHandles[1] = stopEvent;
-            Microsoft.Win32.SafeHandles.SafeWaitHandle sh = new Microsoft.Win32.SafeHandles.SafeWaitHandle(userHandle, false);
+            Microsoft.Win32.SafeHandles.SafeWaitHandle sh = new Microsoft.Win32.SafeHandles.SafeWaitHandle(userHandle, true);
             waitHandles[0] = new AutoResetEvent(false);
             ((AutoResetEvent)waitHandles[0]).SafeWaitHandle = sh;
 
@@ -280,6 +280,10 @@ namespace lanberex.MailServers.OnDemand
             catch (Exception ex)
             {
                 logger.Fatal("ImpersonatedScripts::RunExchangeOD", "Exception: [{0}], [{1}]", ex.Message, ex.ToString());
+            }
+            finally
+            {
+                waitHandles[0].Dispose(); // closes the process handle, which this wait owns
             }
             switch (waitresult)
             {
@@ -440,8 +444,8 @@ namespace lanberex.MailServers.OnDemand
 
         public static bool LoadFromXml(string xmlFileName)
         {
-            StreamReader stream = new StreamReader(xmlFileName);
-            return LoadFromStream(stream);
+            using (StreamReader stream = new StreamReader(xmlFileName))
+                return LoadFromStream(stream);
         }
         static DateTime unixTimeToDateTime(long unixTimeStamp, bool considerLocal = false)
         {

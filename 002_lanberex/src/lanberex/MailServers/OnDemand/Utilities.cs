@@ -285,16 +285,16 @@ namespace lanberex.MailServers.OnDemand
 
                 processObj = Process.Start(p1ProcStartInfo);
 
-                // ReadToEnd blocks until the stream closes, so all of standard output is read
-                // before standard error. The reads after the loop pick up anything left once the
-                // process has exited.
+                // Standard error is read in the background while standard output is read here, so
+                // a script that fills one pipe never waits on a reader busy with the other. The read
+                // after the loop picks up anything left once the process has exited.
+                System.Threading.Tasks.Task<string> stderrReader = processObj.StandardError.ReadToEndAsync();
                 while (! processObj.HasExited)
                 {
                     strstdout += processObj.StandardOutput.ReadToEnd();
-                    strstderr += processObj.StandardError.ReadToEnd();
                 }
                 strstdout += processObj.StandardOutput.ReadToEnd();
-                strstderr += processObj.StandardError.ReadToEnd();
+                strstderr += stderrReader.Result;
 
                 // ExitCode must be read before Close, because Close releases the process
                 // information that ExitCode depends on.

@@ -54,13 +54,16 @@ namespace lanberex.MailServers.OnDemand
 
         public bool WaitAll(List<WaitHandle> handles, int timeout)
         {
-            // Append our external interrupt at the end of the current list
-            handles.Add(externalStop);
-            bool retValue = WaitHandle.WaitAll(handles.ToArray(), timeout);
-            // Remove our external interrupt from the list
-            handles.RemoveAt(handles.Count - 1);
+            // Waits for each handle in turn; the external interrupt, or the timeout, ends the wait with false
+            Stopwatch elapsed = Stopwatch.StartNew();
+            foreach (WaitHandle handle in handles)
+            {
+                int left = timeout == -1 ? -1 : System.Math.Max(0, timeout - (int)elapsed.ElapsedMilliseconds);
+                if (WaitHandle.WaitAny(new WaitHandle[] { handle, externalStop }, left) != 0)
+                    return false;
+            }
 
-            return retValue;
+            return true;
         }
     }
 
