@@ -36,7 +36,8 @@ namespace lanberex.MailServers
             
 			string libPath = "";
 			string libName = "";
-			libName = args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+			int comma = args.Name.IndexOf(",");
+			libName = (comma < 0 ? args.Name : args.Name.Substring(0, comma)) + ".dll";
 			libPath = Path.Combine(exchangeInstallDir, "bin");			
 			libPath = Path.Combine(libPath, libName);
 

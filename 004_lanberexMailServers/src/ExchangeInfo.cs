@@ -47,15 +47,15 @@ namespace lanberex.MailServers
 			for (int i = 0; i < storeNames.Length; i++)
 			{
 				string sREGPATH = @"SOFTWARE\Microsoft\" + storeNames[i];
-				RegistryKey subKey = Registry.LocalMachine.OpenSubKey(sREGPATH, false);
+				using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(sREGPATH, false))
 				if (subKey != null)
 				{
-					mailbox = subKey.OpenSubKey("MailboxRole", false) != null;
-					hub = subKey.OpenSubKey("HubTransportRole", false) != null;
-					edge = subKey.OpenSubKey("EdgeTransportRole", false) != null;
+					using (RegistryKey roleKey = subKey.OpenSubKey("MailboxRole", false)) mailbox = roleKey != null;
+					using (RegistryKey roleKey = subKey.OpenSubKey("HubTransportRole", false)) hub = roleKey != null;
+					using (RegistryKey roleKey = subKey.OpenSubKey("EdgeTransportRole", false)) edge = roleKey != null;
 					version = storeIds[i];
 
-					RegistryKey setupSub = subKey.OpenSubKey("Setup");
+					using (RegistryKey setupSub = subKey.OpenSubKey("Setup"))
 					if (setupSub != null)
 					{
 						installPath = setupSub.GetValue("MsiInstallPath").ToString();

@@ -23,7 +23,10 @@ namespace lanberex.MailServers
         public Stream GetWriteStream()
         {
             EncodingOptions options = new EncodingOptions("utf-8", null, EncodingFlags.None);
-            message.MimeDocument.WriteTo(parentAttachment.GetContentWriteStream(), options, null);
+            using (Stream content = parentAttachment.GetContentWriteStream())
+            {
+                message.MimeDocument.WriteTo(content, options, null);
+            }
             return null;
         }
     }

@@ -231,6 +231,7 @@ namespace lanberex.MailServers
                 if (str.CanSeek)
                 {
                     size = str.Length;
+                    str.Close();
                     result = true;
                     return;
                 }

@@ -147,8 +147,6 @@ namespace SendEmailWebServices.Utilitiy
 
         public static void Init(string username, string password, string domain, string ewsURL, ExchangeVersion exchVersion)
         {
-            Settings.EWSURLCache = "";
-
             if (username.Length == 0 || password.Length == 0)
             {
                 logger.Error("EmailUtility::Init", "EmailUtility::Init - Invalid parameters");
@@ -351,7 +349,7 @@ namespace SendEmailWebServices.Utilitiy
                         {
                             MemoryStream emailStream = new MemoryStream();
                             emailStream.SetLength(stream.Length);
-                            stream.Read(emailStream.GetBuffer(), 0, (int)stream.Length);
+                            stream.CopyTo(emailStream);
                             emailAttachment.Item.MimeContent = new MimeContent();
                             emailAttachment.Item.MimeContent.Content = emailStream.ToArray();
                             emailStream.Close();
