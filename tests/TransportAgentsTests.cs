@@ -122,15 +122,19 @@ public class TransportAgentsTests : IDisposable
     }
 
     [Fact]
-    public void HubClearsTheAuthHeaderOfAnAnonymousSender()
+    public void ReceiveAgentsClearTheAuthHeaderOfAnAnonymousSender()
     {
         string domain = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
         long now = DateTime.UtcNow.Ticks / 10000000;
         string path = Path.GetTempFileName();
         File.WriteAllText(path, "X-EndpointSecurity-0xde81-ATH: " + now + "@" + domain + "@ceo\r\n" + File.ReadAllText("clean.eml"));
         MailItem mail = Mail(path, "mallory@fabrikam.com", "bob@contoso.com");
-        File.Delete(path);
         Assert.Null(Receive(new HubSmtp(), server, mail, null));
+        Assert.False(new AuthInfo().LoadFrom(mail));
+
+        mail = Mail(path, "mallory@fabrikam.com", "bob@contoso.com");
+        File.Delete(path);
+        Assert.Null(Receive(new EdgeSmtp(), server, mail, null));
         Assert.False(new AuthInfo().LoadFrom(mail));
     }
 

@@ -36,6 +36,9 @@ namespace lanberex.MailServers
                 //SCAN
                 LockExchange();
 
+                // the auth header is the hub's own; one that comes from outside is cleared, not passed on
+                new AuthInfo().SaveTo(mailItem.Message.MimeDocument.RootPart.Headers);
+
                 log.Trace("Creating scan session...");
                 pSession = Connector.CreateSession();
                 bSessionCreated = true;
