@@ -128,14 +128,7 @@ namespace lanberex.MailServers
                     pSession = Connector.CreateSession();
                     sessionCreated = true;
                     logger.Trace( "Routing::Session::OnSubmittedMessage", "Calling Connector::WriteRawData" );
-                    byte[] rawData;
-                    using ( Stream streamMimeReadEmail = mailItem.GetMimeReadStream() )
-                    {
-                        rawData = new byte[ streamMimeReadEmail.Length ];
-                        int read, offset = 0;
-                        while ( offset < rawData.Length && ( read = streamMimeReadEmail.Read( rawData, offset, rawData.Length - offset ) ) > 0 )
-                            offset += read;
-                    }
+                    byte[] rawData = TransportSDK.ReadMime( mailItem );
                     Connector.SetRequestObject( pSession, rawData, (int)rawData.Length );
                     string sSubject = mailItem.Message.Subject;
                     string sFrom = mailItem.FromAddress.LocalPart;
@@ -236,9 +229,7 @@ namespace lanberex.MailServers
                     StreamWriter streamWriter = null;
                     try
                     {
-                        System.Text.Encoding encoding = System.Text.Encoding.GetEncoding( sEncoding );
-                        // UTF-8 without a byte-order mark, so the mail starts with its headers
-                        streamWriter = new StreamWriter( memoryStream, encoding is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding( false ) : encoding );
+                        streamWriter = new StreamWriter( memoryStream, TransportSDK.WithoutPreamble( System.Text.Encoding.GetEncoding( sEncoding ) ) );
                     }
                     catch ( Exception )
                     {

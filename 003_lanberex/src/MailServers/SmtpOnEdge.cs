@@ -47,14 +47,7 @@ namespace lanberex.MailServers
 
                 log.Trace("Calling Connector::WriteRawData");
 
-                byte[] rawData;
-                using (System.IO.Stream mimeStream = mailItem.GetMimeReadStream())
-                {
-                    rawData = new byte[mimeStream.Length];
-                    int read, offset = 0;
-                    while (offset < rawData.Length && (read = mimeStream.Read(rawData, offset, rawData.Length - offset)) > 0)
-                        offset += read;
-                }
+                byte[] rawData = TransportSDK.ReadMime(mailItem);
 
                 Connector.SetRequestObject(pSession, rawData, rawData.Length);
 
@@ -219,9 +212,7 @@ namespace lanberex.MailServers
                 System.IO.StreamWriter streamWriter = null;
                 try
                 {
-                    System.Text.Encoding encoding = System.Text.Encoding.GetEncoding(sEncoding);
-                    // UTF-8 without a byte-order mark, so the mail starts with its headers
-                    streamWriter = new System.IO.StreamWriter(memoryStream, encoding is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding(false) : encoding);
+                    streamWriter = new System.IO.StreamWriter(memoryStream, TransportSDK.WithoutPreamble(System.Text.Encoding.GetEncoding(sEncoding)));
                 }
                 catch (System.Exception e)
                 {

@@ -31,5 +31,24 @@ namespace lanberex.MailServers
             }
             return EmailType.Internal;
         }
+
+        /************* The whole MIME content of a mail: one Read may give fewer bytes than asked ************/
+        public static byte[] ReadMime( MailItem mailItem )
+        {
+            using ( System.IO.Stream stream = mailItem.GetMimeReadStream() )
+            {
+                byte[] rawData = new byte[ stream.Length ];
+                int read, offset = 0;
+                while ( offset < rawData.Length && ( read = stream.Read( rawData, offset, rawData.Length - offset ) ) > 0 )
+                    offset += read;
+                return rawData;
+            }
+        }
+
+        /************* UTF-8 without a byte-order mark, so a rewritten mail starts with its headers ************/
+        public static System.Text.Encoding WithoutPreamble( System.Text.Encoding encoding )
+        {
+            return encoding is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding( false ) : encoding;
+        }
     }
 }
