@@ -28,7 +28,7 @@ static class OnDemandProgram
 
     public static int Run(IDictionary<string, string> environment, string input, out string output, params string[] args)
     {
-        ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Root, "stubs", "run"), Path.Combine(Root, "002_lanberex", "bin", "Debug", "net48", "MailServers.OnDemand.exe") + " " + string.Join(" ", args));
+        ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Root, "stubs", "run"), Path.Combine(Root, "MailServers.OnDemand", "bin", "Debug", "net48", "MailServers.OnDemand.exe") + " " + string.Join(" ", args));
         start.UseShellExecute = false;
         start.RedirectStandardOutput = true;
         start.RedirectStandardInput = true;
