@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using SendEmailWebServices.Utilitiy;
+using SendEmailWebServices.Utility;
 using Xunit;
 
 public class SendEmailTests : IDisposable

@@ -2,9 +2,9 @@ using System;
 using System.Runtime.InteropServices;
 using lanberex.Logging;
 
-using SendEmailWebServices.Utilitiy;
+using SendEmailWebServices.Utility;
 
-using EmailUtility = SendEmailWebServices.Utilitiy.EmailUtility;
+using EmailUtility = SendEmailWebServices.Utility.EmailUtility;
 
 namespace SendEmail
 {

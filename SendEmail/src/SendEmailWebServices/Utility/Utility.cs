@@ -18,7 +18,7 @@ using System.Threading;
 
 using SendEmail;
 
-namespace SendEmailWebServices.Utilitiy
+namespace SendEmailWebServices.Utility
 {
     class EmailInfo
     {
