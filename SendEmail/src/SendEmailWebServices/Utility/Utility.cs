@@ -189,10 +189,7 @@ namespace SendEmailWebServices.Utility
         {
             sErrorMessage = "";
 
-            object gate = lockExchangeService;
-            Monitor.Enter(gate);
-
-            try
+            lock (lockExchangeService)
             {
                 if (exchangeService != null)
                     return Errors.Error_Ok;
@@ -213,10 +210,6 @@ namespace SendEmailWebServices.Utility
 
                 return e;
             }
-            finally
-            {
-                Monitor.Exit(gate);
-            }
         }
 
 
@@ -224,8 +217,7 @@ namespace SendEmailWebServices.Utility
         {
             try
             {
-                var res = SendEmailUtility(emailInfo, out sErrorMessage);
-                return res;
+                return SendEmailUtility(emailInfo, out sErrorMessage);
             }
 
             catch (Exception ex)
@@ -323,11 +315,11 @@ namespace SendEmailWebServices.Utility
             try
             {
                 // Init service
-                Errors WERes = CreateAndConnectExchangeService(out sErrorMessage);
-                if (WERes != Errors.Error_Ok)
+                Errors connectResult = CreateAndConnectExchangeService(out sErrorMessage);
+                if (connectResult != Errors.Error_Ok)
                 {
-                    logger.Error("EmailUtility::SendEmailUtility", "CreateAndConnectExchangeService failed with error {0}", WERes);
-                    return WERes;
+                    logger.Error("EmailUtility::SendEmailUtility", "CreateAndConnectExchangeService failed with error {0}", connectResult);
+                    return connectResult;
                 }
 
                 sErrorMessage = "";
