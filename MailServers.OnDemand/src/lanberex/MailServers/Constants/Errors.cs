@@ -14,33 +14,33 @@ namespace lanberex.MailServers.Constants
         //
         // Some well known and shared errors
         //
-        public static int ERROR_BAD_USER = unchecked((int)1326);    // user does not exist!
-        public static int ERROR_INTERRUPTED = unchecked((int)1);      // interrupted by user
-        public static int ERROR_TIMEOUT = unchecked((int)2);      // Time out error
-        public static int ERROR_UNKNOWN = unchecked((int)(-1));  // Unknown error
+        public static int ERROR_BAD_USER = 1326;    // user does not exist!
+        public static int ERROR_INTERRUPTED = 1;      // interrupted by user
+        public static int ERROR_TIMEOUT = 2;      // Time out error
+        public static int ERROR_UNKNOWN = -1;  // Unknown error
 
         //
         // Specific AGENT errors
         //
-        public static int ERROR_AUTODISCOVER_FAILED = unchecked((int)(-1001));  // Self-explainatory
+        public static int ERROR_AUTODISCOVER_FAILED = -1001;  // Self-explainatory
         /// <summary>
         /// ConnectExchangeService returns this both for an empty configured email and for remote
         /// autodiscover error code 500.
         /// </summary>
-        public static int ERROR_USER_HAS_NO_MAILBOX = unchecked((int)(-1002));  // Self-explainatory
+        public static int ERROR_USER_HAS_NO_MAILBOX = -1002;  // Self-explainatory
         /// <summary>
         /// Returned when the final EWS test call fails or when connecting throws any unexpected
         /// exception.
         /// </summary>
-        public static int ERROR_EXCHANGE_NOT_CONNECTED = unchecked((int)(-1003)); // Can't find exchange service
+        public static int ERROR_EXCHANGE_NOT_CONNECTED = -1003; // Can't find exchange service
 
         //
         // Specific SCANNER errors
-        public static int ERROR_UNKNOWN_POWERSHELL_EXCEPTION = unchecked((int)(-2000)); // Unknown PowerShell exception
-        public static int ERROR_USER_NOT_FOUND = unchecked((int)(-2001)); // Bad user
-        public static int ERROR_MANAGEMENT_SCOPE_NOT_CREATED = unchecked((int)(-2002)); // Management Scope was not created. Check other versions of mangement console. Otherwise, Admin misconfigured.
-        public static int ERROR_MANAGEMENT_ROLE_NOT_CREATED = unchecked((int)(-2003)); // Management Role was not created. Check Exchange RBAC best practices. Otherwise Setup misconfigured.
+        public static int ERROR_UNKNOWN_POWERSHELL_EXCEPTION = -2000; // Unknown PowerShell exception
+        public static int ERROR_USER_NOT_FOUND = -2001; // Bad user
+        public static int ERROR_MANAGEMENT_SCOPE_NOT_CREATED = -2002; // Management Scope was not created. Check other versions of mangement console. Otherwise, Admin misconfigured.
+        public static int ERROR_MANAGEMENT_ROLE_NOT_CREATED = -2003; // Management Role was not created. Check Exchange RBAC best practices. Otherwise Setup misconfigured.
 
-        public static int ERROR_AGENT_CANNOT_IMPERSONATE = unchecked((int)(-3001)); // Agent is not running in the context of an exchange user!
+        public static int ERROR_AGENT_CANNOT_IMPERSONATE = -3001; // Agent is not running in the context of an exchange user!
     }
 }

@@ -304,7 +304,6 @@ namespace lanberex.MailServers.OnDemand
 
 		private int WaitForXps(ExchangePowerShell.Invoker xps)
 		{
-			Logger logger = new Logger();
 			if (WaitAny(new List<WaitHandle>() { xps.GetWaitHandle(), externalStopEvent }) != 0)
 			{
 				xps.ForceStop();

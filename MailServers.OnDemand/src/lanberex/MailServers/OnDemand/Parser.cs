@@ -329,7 +329,7 @@ namespace lanberex.MailServers.OnDemand
             }
 
             // max-received date filtering
-            if (Settings.RestrictModifiedBefore)
+            if (Settings.RestrictReceivedBefore)
             {
                 AddFilter(ref firstFilters, new SearchFilter.IsLessThanOrEqualTo(ItemSchema.DateTimeReceived, Settings.ReceivedBefore));
             }

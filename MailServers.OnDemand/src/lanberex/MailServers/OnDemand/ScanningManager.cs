@@ -16,8 +16,8 @@ namespace lanberex.MailServers.OnDemand
 {
     public class ScanningManager : IDisposable
     {
-        private Thread[] threads = new Thread[10];
-        private bool[] threadIdle = new bool[10];
+        private Thread[] threads = new Thread[Settings.MaxNumThreads];
+        private bool[] threadIdle = new bool[Settings.MaxNumThreads];
         private ManualResetEvent stopEvent = new ManualResetEvent(false);
         private ScanningQueue scanningQueue;
         private bool bParsingComplete;
@@ -202,7 +202,7 @@ namespace lanberex.MailServers.OnDemand
             {
                 logger.Trace("ScanningManager::WaitForAllThreadsToFinishUser", "WaitForAllThreadsToFinishUser - ENTERED");
                 WaitHandle[] waitHandles = new WaitHandle[] { stopEvent };
-                while (EventWaitHandle.WaitAny(waitHandles, 1) == 258)
+                while (EventWaitHandle.WaitAny(waitHandles, 1) == WaitHandle.WaitTimeout)
                 {
                     Boolean Idle = true;
                     for (int i = 0; i < Settings.NumThreads; ++i)
@@ -386,8 +386,8 @@ namespace lanberex.MailServers.OnDemand
         private void ScanAttachments(ItemBlackBox itembb, ScanItemContext context)
         {      
             string virusName;
-            int result1;
-            int result;
+            int quarantined;
+            int virusIgnored;
 
             bool itemRemoved = false;
             
@@ -396,7 +396,7 @@ namespace lanberex.MailServers.OnDemand
                 string virusAction;
                 string virusMoreInfo;
 
-                ScanResultConstants bOK = (ScanResultConstants)Connector.ScanFile(
+                ScanResultConstants scanResult = (ScanResultConstants)Connector.ScanFile(
                                                                         Settings.TaskId,
                                                                         attachment.TempFileLocation,
                                                                         attachment.Name,
@@ -406,13 +406,13 @@ namespace lanberex.MailServers.OnDemand
                                                                         context.scanContext.mailbox,
                                                                         context.scanContext.folderPath,
                                                                         (int)context.scanContext.scanType,
-                                                                        out result1,
-                                                                        out result,
+                                                                        out quarantined,
+                                                                        out virusIgnored,
                                                                         out virusName,
                                                                         out virusAction,
                                                                         out virusMoreInfo);
 
-                switch (bOK)
+                switch (scanResult)
                 {
                     case ScanResultConstants.SCANRESULT_VIRCLEANED:
                         // file was disinfected - replace the attachment with disinfected attachment
@@ -450,7 +450,7 @@ namespace lanberex.MailServers.OnDemand
                         // no virus in attachment, do nothing
                         break;
                     default:
-                        logScanItemGeneric.Error("Unknown scan result [ {0} ] for file [ {1} ] ", bOK, attachment.Name);
+                        logScanItemGeneric.Error("Unknown scan result [ {0} ] for file [ {1} ] ", scanResult, attachment.Name);
                         break;
                 }
 
@@ -660,12 +660,12 @@ namespace lanberex.MailServers.OnDemand
                     ScanItemContext context = new ScanItemContext();
                     context.scanContext = contextOfScan;
                     string virusName;
-                    int result1;
-                    int result;
+                    int quarantined;
+                    int virusIgnored;
                     string virusAction;
                     string virusMoreInfo;
 
-                    ScanResultConstants bOK = (ScanResultConstants)Connector.ScanFile(
+                    ScanResultConstants scanResult = (ScanResultConstants)Connector.ScanFile(
                                                                             Settings.TaskId,
                                                                             bb.BodyTempFile,
                                                                             "body",
@@ -675,16 +675,16 @@ namespace lanberex.MailServers.OnDemand
                                                                             contextOfScan.mailbox,
                                                                             context.scanContext.folderPath,
                                                                             (int)Request.Type.PostItem,
-                                                                            out result1,
-                                                                            out result,
+                                                                            out quarantined,
+                                                                            out virusIgnored,
                                                                             out virusName,
                                                                             out virusAction,
                                                                             out virusMoreInfo);
 
-                    switch (bOK)
+                    switch (scanResult)
                     {
                         case ScanResultConstants.SCANRESULT_NOVIR:
-                            if (result != 0) {
+                            if (virusIgnored != 0) {
                                 context.knownToBeClean = false;
                             }
                             break;
@@ -705,7 +705,7 @@ namespace lanberex.MailServers.OnDemand
                             context.knownToBeClean = false;
                             return true; // the item is gone, and its attachments with it
                         default:
-                            logScanPost.Error("Unknown scan result [" + bOK.ToString() + "] when scanning body!");
+                            logScanPost.Error("Unknown scan result [" + scanResult.ToString() + "] when scanning body!");
                             break;
                     }
 

@@ -395,7 +395,7 @@ namespace lanberex.MailServers.OnDemand
         public static bool RestrictReceivedAfter { get { return receivedAfter > nullTime.AddDays(1); } }
         static DateTime receivedBefore = nullTime;
         public static DateTime ReceivedBefore { get { return receivedBefore; } }
-        public static bool RestrictModifiedBefore { get { return receivedBefore > nullTime.AddDays(1); } }
+        public static bool RestrictReceivedBefore { get { return receivedBefore > nullTime.AddDays(1); } }
 
         static bool withAttachmentsOnly = false;
         public static bool RestrictWithAttachmentsOnly { get { return withAttachmentsOnly; } }

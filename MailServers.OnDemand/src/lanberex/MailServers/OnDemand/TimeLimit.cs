@@ -62,7 +62,7 @@ namespace lanberex.MailServers.OnDemand
                 if (Settings.StopTimeSeconds > 0)
                     timeout = TimeSpan.FromSeconds(Settings.StopTimeSeconds);
                 else
-                    timeout = TimeSpan.FromMilliseconds(-1);
+                    timeout = Timeout.InfiniteTimeSpan;
                 var list = handleArray.ToList();
                 int handle = WaitAny(list, (int)timeout.TotalMilliseconds);
                 switch (handle)

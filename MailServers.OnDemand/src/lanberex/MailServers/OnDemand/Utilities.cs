@@ -240,8 +240,8 @@ namespace lanberex.MailServers.OnDemand
                 sw.Close(); sw = null;
                 logger.Trace("Utilities::ExecutePowerShellScript", "Created!");
 
-                string ps1Path = System.Environment.SystemDirectory + @"\WindowsPowerShell\v1.0\powershell.exe";
-                logger.Trace("Utilities::ExecutePowerShellScript", "Powershell path: " + ps1Path);
+                string powerShellPath = System.Environment.SystemDirectory + @"\WindowsPowerShell\v1.0\powershell.exe";
+                logger.Trace("Utilities::ExecutePowerShellScript", "Powershell path: " + powerShellPath);
 
                 // Get the exchange directory which contains the ExShell.psc1
                 string exppath = ExchangeInfo.Info.installPath;
@@ -266,16 +266,16 @@ namespace lanberex.MailServers.OnDemand
                     parameters = "-PSConsoleFile \"" + exppath + "\" -Command \"" + tempname + "\"";
                 }
 
-                logger.Trace("Utilities::ExecutePowerShellScript", "Running [{0}] with parameters [{1}]...", ps1Path, parameters);
+                logger.Trace("Utilities::ExecutePowerShellScript", "Running [{0}] with parameters [{1}]...", powerShellPath, parameters);
 
                 // Run a second process with the powershell process
-                ProcessStartInfo p1ProcStartInfo = new ProcessStartInfo(ps1Path, parameters);
+                ProcessStartInfo powerShellStartInfo = new ProcessStartInfo(powerShellPath, parameters);
                 // Both streams are redirected so their text can be logged, and redirection
                 // requires UseShellExecute to be false.
-                p1ProcStartInfo.RedirectStandardError = true;
-                p1ProcStartInfo.RedirectStandardOutput = true;
-                p1ProcStartInfo.UseShellExecute = false;
-                p1ProcStartInfo.CreateNoWindow = false;
+                powerShellStartInfo.RedirectStandardError = true;
+                powerShellStartInfo.RedirectStandardOutput = true;
+                powerShellStartInfo.UseShellExecute = false;
+                powerShellStartInfo.CreateNoWindow = false;
 
                 Process processObj = null;
                 exitCode = 0;
@@ -283,7 +283,7 @@ namespace lanberex.MailServers.OnDemand
                 string strstdout = "";
                 string strstderr = "";
 
-                processObj = Process.Start(p1ProcStartInfo);
+                processObj = Process.Start(powerShellStartInfo);
 
                 // Standard error is read in the background while standard output is read here, so
                 // a script that fills one pipe never waits on a reader busy with the other. The read

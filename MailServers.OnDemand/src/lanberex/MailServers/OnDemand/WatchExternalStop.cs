@@ -22,9 +22,8 @@ namespace lanberex.MailServers.OnDemand
 
         public int WaitAny(List<WaitHandle> handles)
         {
-            // -1 is Timeout.Infinite, so this overload waits until a handle or the stop handle is
-            // signaled.
-            return WaitAny(handles, -1);
+            // This overload waits until a handle or the stop handle is signaled.
+            return WaitAny(handles, Timeout.Infinite);
         }
 
         //
@@ -49,7 +48,7 @@ namespace lanberex.MailServers.OnDemand
 
         public bool WaitAll(List<WaitHandle> handles)
         {
-            return WaitAll(handles, -1);
+            return WaitAll(handles, Timeout.Infinite);
         }
 
         public bool WaitAll(List<WaitHandle> handles, int timeout)
@@ -58,7 +57,7 @@ namespace lanberex.MailServers.OnDemand
             Stopwatch elapsed = Stopwatch.StartNew();
             foreach (WaitHandle handle in handles)
             {
-                int left = timeout == -1 ? -1 : System.Math.Max(0, timeout - (int)elapsed.ElapsedMilliseconds);
+                int left = timeout == Timeout.Infinite ? Timeout.Infinite : System.Math.Max(0, timeout - (int)elapsed.ElapsedMilliseconds);
                 if (WaitHandle.WaitAny(new WaitHandle[] { handle, externalStop }, left) != 0)
                     return false;
             }

@@ -88,9 +88,7 @@ namespace lanberex.MailServers.OnDemand.Utils
             {
                 if (attempt < MAX_ATTEMPTS)
                 {
-                    int localDelay = 0;
-
-                    localDelay = EnsureLimits();
+                    int localDelay = EnsureLimits();
                     logger.Warning("Exception: [{0}], [{1}]", e.Message, e.ToString());
 
                     Thread.Sleep(localDelay);
@@ -105,18 +103,18 @@ namespace lanberex.MailServers.OnDemand.Utils
 
         private int EnsureLimits()
         {
-            int NEWdelay = delay;
+            int newDelay = delay;
             if (delay > MAX_DELAY)
             {
                 delay = MAX_DELAY;
-                NEWdelay = MAX_DELAY;
+                newDelay = MAX_DELAY;
             }
-            if (delay < 0)
+            if (delay < MIN_DELAY)
             {
-                delay = 0;
-                NEWdelay = 0;
+                delay = MIN_DELAY;
+                newDelay = MIN_DELAY;
             }
-            return NEWdelay;
+            return newDelay;
         }
     }
 }
