@@ -124,7 +124,7 @@ namespace lanberex.MailServers
                 {
                     long timeStamp;
                     long.TryParse(headerFields[0], out timeStamp);
-                    long timeDiff = (System.DateTime.UtcNow.Ticks / 10000000) - timeStamp;
+                    long timeDiff = (System.DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond) - timeStamp;
                     if (timeDiff >= 0 && timeDiff <= 300)
                     {
                         remoteIdentityName = headerFields[2];
@@ -193,7 +193,7 @@ namespace lanberex.MailServers
 
             if (IsAuthenticated)
             {
-                long timestamp = System.DateTime.UtcNow.Ticks / 10000000;
+                long timestamp = System.DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
                 string headerStr = timestamp.ToString() + "@" + LocalDomain + "@" + GetRemoteIdentityName();
 
                 TextHeader header = new TextHeader(authHeaderName, headerStr);

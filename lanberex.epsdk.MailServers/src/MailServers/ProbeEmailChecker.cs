@@ -192,7 +192,7 @@ namespace lanberex.MailServers
             return AreSenderAndAllRecipientsHealthMailboxes() && IsEmptyRootBody();
         }
 
-        private bool IsInbondProxySender()
+        private bool IsInboundProxySender()
         {
             String sender = mailItem.FromAddress.ToString();
             if (sender == "inboundproxy@inboundproxy.com") { return true; }
@@ -218,7 +218,7 @@ namespace lanberex.MailServers
                 return false;
             }
 
-            if (false == IsInbondProxySender())
+            if (false == IsInboundProxySender())
             {
                 return false;
             }
@@ -226,7 +226,7 @@ namespace lanberex.MailServers
             return AreAllRecipientsHealthMailboxes() && IsEmptyRootBody();
         }
 
-        private bool IsMapiSubmitLAMProble()
+        private bool IsMapiSubmitLAMProbe()
         {
             return mailItem.Message.MapiMessageClass == "IPM.Note.MapiSubmitLAMProbe"
                 && AreSenderAndAllRecipientsHealthMailboxes();
@@ -245,7 +245,7 @@ namespace lanberex.MailServers
                 return false;
             }
 
-            return IsMapiSubmitLAMProble() || IsClientSubmissionProbe() || IsInboundProxyProbe();
+            return IsMapiSubmitLAMProbe() || IsClientSubmissionProbe() || IsInboundProxyProbe();
         }
 
         public static bool IsExchangeProbeEmail(MailItem mail, TransportSDK.EmailType type, SmtpServer server)

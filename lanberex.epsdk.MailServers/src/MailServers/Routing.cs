@@ -129,7 +129,7 @@ namespace lanberex.MailServers
                     sessionCreated = true;
                     logger.Trace( "Routing::Session::OnSubmittedMessage", "Calling Connector::WriteRawData" );
                     byte[] rawData = TransportSDK.ReadMime( mailItem );
-                    Connector.SetRequestObject( pSession, rawData, (int)rawData.Length );
+                    Connector.SetRequestObject( pSession, rawData, rawData.Length );
                     string sSubject = mailItem.Message.Subject;
                     string sFrom = mailItem.FromAddress.LocalPart;
                     if ( mailItem.FromAddress.DomainPart != null )
@@ -155,9 +155,9 @@ namespace lanberex.MailServers
                     Connector.SetScanMaxDuration( pSession, ExchangeInfo.Info.agentsTimeout );
                     logger.Trace( "Routing::Session::OnSubmittedMessage", "Calling Connector::ProcessDataEXCHANGE" );
                     Constants.ScanResultConstants scanResult;
-                    long pBytes = 0;
+                    long avScannerResult = 0;
                     logger.Trace( "Routing::Session::OnSubmittedMessage", "Calling ProcessDataEXCHANGE..." );
-                    scanResult = (Constants.ScanResultConstants)Connector.ProcessDataEXCHANGE( pSession, this, out pBytes );
+                    scanResult = (Constants.ScanResultConstants)Connector.ProcessDataEXCHANGE( pSession, this, out avScannerResult );
 
                     switch ( scanResult )
                     {

@@ -9,11 +9,7 @@ namespace lanberex.epsdk.MailServers.Factories
     {
         protected override RoutingAgent CreateRoutingAgent(SmtpServer server)
         {
-            RoutingAgent routingAgent = null;
-
-            {
-                routingAgent = new lanberex.MailServers.Routing(server);
-            }
+            RoutingAgent routingAgent = new lanberex.MailServers.Routing(server);
 
             logger.Trace("Routing-factory", "returning " + routingAgent.ToString());
             return routingAgent;
