@@ -6,18 +6,18 @@ namespace lanberex.MailServers
     class AttachmentDeleter : IPartDeleter
     {
         AttachmentEnumerator it;
-        Attachment zeAttachment;
+        Attachment attachment;
         EmailMessage message;
 
         public AttachmentDeleter(EmailMessage message_, AttachmentEnumerator it_)
         {
             message = message_;
             it = it_;
-            zeAttachment = message.Attachments.ElementAt(it.GetIteratorPosition());
+            attachment = message.Attachments.ElementAt(it.GetIteratorPosition());
         }
 
         public void Delete() {
-            it.RemoveAttachment(zeAttachment);
+            it.RemoveAttachment(attachment);
         }
     }
 }

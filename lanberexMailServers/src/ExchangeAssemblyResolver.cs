@@ -41,17 +41,17 @@ namespace lanberex.MailServers
 			libPath = Path.Combine(exchangeInstallDir, "bin");			
 			libPath = Path.Combine(libPath, libName);
 
-            Assembly ass = null;
+            Assembly assembly = null;
             logger.Trace("ResolveMissingAssemblies", "Loading assembly from: {0}", libPath);
 			try
 			{
-                ass = Assembly.LoadFrom(libPath);
+                assembly = Assembly.LoadFrom(libPath);
 			}
 			catch (Exception e)
 			{
                 logger.Fatal("ResolveMissingAssemblies", "{0}", e.ToString());
 			}
-			return ass;
+			return assembly;
 		}
 	}
 }

@@ -38,7 +38,6 @@ internal static class HeaderUtils
         string res;
 
         var str = new MemoryStream();
-        var writer = new MimeWriter(str);
         var encOptions = new EncodingOptions("utf-8", null, EncodingFlags.None);
         header.WriteTo(str, encOptions);
         str.Seek(0, SeekOrigin.Begin);
@@ -62,11 +61,11 @@ internal static class HeaderUtils
         }
         else
         {
-            if (res.Length > 1 && res[0] == 13)
+            if (res.Length > 1 && res[0] == '\r')
             {
                 res = res.Substring(1);
             }
-            if (res.Length > 1 && res[0] == 10)
+            if (res.Length > 1 && res[0] == '\n')
             {
                 res = res.Substring(1);
             }

@@ -27,10 +27,10 @@ namespace lanberex.MailServers
                 childPart = thisPart.FirstChild as MimePart;
                 bResult = childPart != null;
             }
-            catch (Exception ess)
+            catch (Exception e)
             {
                 bResult = false;
-                LoggerInstance.Get().Fatal("MimePartEnumerator::GetFirstMimePart", "Exception: [{0}], Message: [{1}]", ess.ToString(), ess.Message);
+                LoggerInstance.Get().Fatal("MimePartEnumerator::GetFirstMimePart", "Exception: [{0}], Message: [{1}]", e.ToString(), e.Message);
             }
         }
 
@@ -48,10 +48,10 @@ namespace lanberex.MailServers
             {
                 childPart = childPart.NextSibling as MimePart;
             }
-            catch (Exception ess)
+            catch (Exception e)
             {
                 pIChild = null;
-                LoggerInstance.Get().Fatal("MimePartEnumerator::GetNextMimePart", "Exception: [{0}], Message: [{1}]", ess.ToString(), ess.Message);
+                LoggerInstance.Get().Fatal("MimePartEnumerator::GetNextMimePart", "Exception: [{0}], Message: [{1}]", e.ToString(), e.Message);
             }
         }
     }

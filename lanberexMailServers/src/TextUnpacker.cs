@@ -89,7 +89,6 @@ namespace lanberex.MailServers
 
         public void GetRealFileName(ref string sName)
         {
-			var headers = thisPart.Headers;
 			sName = "body";
 
 			var contentDisposition = thisPart.Headers.FindFirst(Microsoft.Exchange.Data.Mime.HeaderId.ContentDisposition);

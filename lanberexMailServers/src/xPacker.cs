@@ -241,7 +241,7 @@ namespace lanberex.MailServers
                 int read = 0, lsize = 0;
                 byte[] tmpBuffer = new byte[32768];
 
-                while ((read = str.Read(tmpBuffer, 0, 32768)) > 0)
+                while ((read = str.Read(tmpBuffer, 0, tmpBuffer.Length)) > 0)
                 {
                     lsize += read;
                 }

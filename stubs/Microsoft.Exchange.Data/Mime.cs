@@ -47,13 +47,6 @@ namespace Microsoft.Exchange.Data.Mime
         }
     }
 
-    public class MimeWriter
-    {
-        public MimeWriter(Stream stream)
-        {
-        }
-    }
-
     /// <summary>Calls back when a stream is closed: the content written to it is handed on.</summary>
     internal class ClosingStream : MemoryStream
     {
